@@ -54,6 +54,9 @@ namespace ExcelAiAddin
         // Expose Application for Ribbon access (Globals.ThisAddIn.Application)
         internal Excel.Application Application;
 
+        // The add-in's task panes, created by the designer code in InitializeControls
+        internal Microsoft.Office.Tools.CustomTaskPaneCollection CustomTaskPanes;
+
         // Called by VSTO to create the Ribbon extensibility object
         protected override Microsoft.Office.Core.IRibbonExtensibility CreateRibbonExtensibilityObject()
         {
@@ -130,6 +133,9 @@ namespace ExcelAiAddin
             var panel = new ChatPanel();
             ChatPanel = panel; // keep reference to last-created
             _chatPanels.Add(panel);
+            // A new panel starts from the cached selection instead of waiting for the next click.
+            if (_lastSelectionAddress != null)
+                panel.UpdateSelection(_lastSelectionAddress, _lastSelectionRows, _lastSelectionCols, _lastSelectionSheet);
 
             var host = CreateWpfHost(panel);
             // Passing the window binds the pane to that one Excel window, so each window shows
@@ -335,6 +341,40 @@ namespace ExcelAiAddin
                     target.Dispatcher.Invoke(() => target.UpdateSelection(address, rows, cols, sheet));
                 }
             };
+        }
+
+        /// <summary>
+        /// Starts the tool server on the configured port and publishes it to the CLIs, then starts
+        /// selection tracking, hooks the workbook and window events and shows a pane for the active
+        /// window. When another Excel instance already serves the port, Start logs it and the
+        /// published URL points the CLIs at that server.
+        /// </summary>
+        private void ThisAddIn_Startup(object sender, System.EventArgs e)
+        {
+            int port = Config.SettingsManager.LoadPort();
+            _mcpServer = new ExcelMcpServer(port);
+            _mcpServer.Start();
+            Config.BackendDiscovery.WriteConfig(port);
+            Config.BackendDiscovery.RegisterWithOpenCode(port);
+
+            SetupSelectionTracker();
+            Application.WorkbookBeforeClose += OnWorkbookBeforeClose;
+            Application.WindowActivate += OnWindowActivate;
+            Application.WorkbookActivate += OnWorkbookActivate;
+            Application.WorkbookOpen += OnWorkbookOpen;
+            SetupTaskPanes();
+            Utils.LogManager.Info("[Setup] Add-in started");
+        }
+
+        /// <summary>
+        /// Stops the tool server and the CLI server process, and stops listening to selections.
+        /// </summary>
+        private void ThisAddIn_Shutdown(object sender, System.EventArgs e)
+        {
+            _mcpServer?.Stop();
+            Orchestrator.CliOrchestrator.ShutdownServer();
+            _selectionTracker?.Dispose();
+            Utils.LogManager.Info("[Setup] Add-in stopped");
         }
 
         private void InternalStartup()

@@ -1,8 +1,9 @@
 /*
- * Reads from the active worksheet of the running Excel application. GetFormats and GetFormulas
- * never throw: each returns a dictionary holding either its result under "formats" or "formulas",
- * or the exception message under "error". CopyRangeAsImage copies a bitmap of a range to the
- * clipboard and saves it as a PNG, and reports the outcome as a string. All three obtain Excel
+ * Reads from the active worksheet of the running Excel application. ReadRange, GetFormats and
+ * GetFormulas never throw: each returns a dictionary holding either its result under "values",
+ * "formats" or "formulas", or the exception message under "error". CopyRangeAsImage copies a
+ * bitmap of a range to the clipboard and saves it as a PNG, and reports the outcome as a string.
+ * All of them obtain Excel
  * through GetApp, so a missing application surfaces as an exception caught on each method's error
  * path.
  */
@@ -27,6 +28,31 @@ namespace ExcelAiAddin.Interop
         {
             try { return Globals.ThisAddIn?.Application; }
             catch { return null; }
+        }
+
+        /// <summary>
+        /// Read cell values from a range as a 2D jagged array under "values", adding the formulas
+        /// under "formulas" and the formatting under "styles" when asked.
+        /// </summary>
+        public static Dictionary<string, object> ReadRange(string rangeAddress, bool includeFormulas, bool includeStyles)
+        {
+            var result = new Dictionary<string, object>();
+            try
+            {
+                var app = GetApp();
+                Range range = ((Worksheet)app.ActiveSheet).Range[rangeAddress];
+                result["values"] = ConvertToJaggedArray(range.Value2);
+                if (includeFormulas)
+                    result["formulas"] = ConvertToJaggedArray(range.Formula);
+                if (includeStyles)
+                    result["styles"] = ExtractStyles(range);
+            }
+            catch (Exception ex)
+            {
+                LogManager.Error("ReadRange failed", ex);
+                result["error"] = ex.Message;
+            }
+            return result;
         }
 
         /// <summary>

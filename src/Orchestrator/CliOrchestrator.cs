@@ -123,6 +123,8 @@ namespace ExcelAiAddin.Orchestrator
             set { _onQuestionPrompt = value; _globalQuestionCallback = value; }
         }
 
+        private Func<List<QuestionInfo>, Task<List<List<string>>>> _onQuestionPrompt;
+
         private static int _nextJsonRpcId = 1;
 
         // Accumulated reasoning text from Codex reasoning/textDelta notifications, reset at the start of each turn.
