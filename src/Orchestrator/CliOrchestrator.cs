@@ -255,10 +255,9 @@ namespace ExcelAiAddin.Orchestrator
                 if (!File.Exists(cachePath))
                 {
                     LogManager.Info("[CliOrchestrator] codex model catalog not found: " + cachePath);
-                    return result;
                 }
 
-                var root = _json.Deserialize<Dictionary<string, object>>(File.ReadAllText(cachePath));
+                var root = File.Exists(cachePath) ? _json.Deserialize<Dictionary<string, object>>(File.ReadAllText(cachePath)) : null;
                 if (root != null && root.TryGetValue("models", out var modelsObj) && modelsObj is System.Collections.IEnumerable modelArr)
                 {
                     foreach (var item in modelArr)

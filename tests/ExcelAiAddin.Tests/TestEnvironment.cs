@@ -7,25 +7,26 @@ using Xunit;
 namespace ExcelAiAddin.Tests
 {
     /// <summary>
-    /// Points HOME and the XDG folders at one temporary folder and puts the CLI stand-ins first on
-    /// PATH. Every test class calls Init before it touches a project class, since several of them
-    /// read the folders once, in static fields.
+    /// The test host starts with HOME and the XDG folders pointing at obj/test-home (see the
+    /// project file's run settings); this empties that folder once and puts the CLI stand-ins
+    /// first on PATH. Every test class calls Init before it touches a project class. Run without
+    /// those settings, the tests stop here rather than touch the real home.
     /// </summary>
     internal static class TestEnvironment
     {
-        public static readonly string Home = Path.Combine(Path.GetTempPath(), "excelai-tests-" + Guid.NewGuid().ToString("N"));
-        public static readonly string ConfigHome = Path.Combine(Home, ".config");
-        public static readonly string DataHome = Path.Combine(Home, ".local", "share");
+        public static readonly string Home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+        public static readonly string ConfigHome = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+        public static readonly string DataHome = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
         public static readonly string StubCli;
         public static readonly string PathWithStubs;
 
         static TestEnvironment()
         {
+            if (Path.GetFileName(Home) != "test-home" || !ConfigHome.StartsWith(Home) || !DataHome.StartsWith(Home))
+                throw new InvalidOperationException("Run the tests with dotnet test, which points HOME at obj/test-home; HOME is " + Home);
+            if (Directory.Exists(Home)) Directory.Delete(Home, true);
             Directory.CreateDirectory(ConfigHome);
             Directory.CreateDirectory(DataHome);
-            Environment.SetEnvironmentVariable("HOME", Home);
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ConfigHome);
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
 
             var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
             while (!Directory.Exists(Path.Combine(dir.FullName, "stubs", "cli")))
@@ -37,7 +38,7 @@ namespace ExcelAiAddin.Tests
 
         public static void Init() { }
 
-        /// <summary>Writes a file under the temporary home, creating its folder.</summary>
+        /// <summary>Writes a file under the test home, creating its folder.</summary>
         public static string WriteHomeFile(string relativePath, string content)
         {
             string path = Path.Combine(Home, relativePath);
