@@ -389,63 +389,62 @@ namespace Microsoft.Office.Interop.Excel
         }
     }
 
-    public class Font
+    /// <summary>A view of the formats stored in the range's cells under one name prefix.</summary>
+    public abstract class FormatView
     {
         private readonly Range _range;
         private readonly string _prefix;
 
-        internal Font(Range range, string prefix)
+        internal FormatView(Range range, string prefix)
         {
             _range = range;
             _prefix = prefix;
         }
 
-        private object this[string name] { get => _range.GetFormat(_prefix + name); set => _range.SetFormat(_prefix + name, value); }
+        internal Range Range => _range;
 
-        public object Name { get => this[nameof(Name)]; set => this[nameof(Name)] = value; }
-        public object Size { get => this[nameof(Size)]; set => this[nameof(Size)] = value; }
-        public object Bold { get => this[nameof(Bold)]; set => this[nameof(Bold)] = value; }
-        public object Italic { get => this[nameof(Italic)]; set => this[nameof(Italic)] = value; }
-        public object Color { get => this[nameof(Color)]; set => this[nameof(Color)] = value; }
-        public object Underline { get => this[nameof(Underline)]; set => this[nameof(Underline)] = value; }
-        public object Strikethrough { get => this[nameof(Strikethrough)]; set => this[nameof(Strikethrough)] = value; }
+        protected object Get(string name) => _range.GetFormat(_prefix + name);
+
+        protected void Set(string name, object value) => _range.SetFormat(_prefix + name, value);
     }
 
-    public class Interior
+    public class Font : FormatView
     {
-        private readonly Range _range;
+        internal Font(Range range, string prefix) : base(range, prefix) { }
 
-        internal Interior(Range range) => _range = range;
+        public object Name { get => Get(nameof(Name)); set => Set(nameof(Name), value); }
+        public object Size { get => Get(nameof(Size)); set => Set(nameof(Size), value); }
+        public object Bold { get => Get(nameof(Bold)); set => Set(nameof(Bold), value); }
+        public object Italic { get => Get(nameof(Italic)); set => Set(nameof(Italic), value); }
+        public object Color { get => Get(nameof(Color)); set => Set(nameof(Color), value); }
+        public object Underline { get => Get(nameof(Underline)); set => Set(nameof(Underline), value); }
+        public object Strikethrough { get => Get(nameof(Strikethrough)); set => Set(nameof(Strikethrough), value); }
+    }
 
-        public object Color { get => _range.GetFormat("Interior.Color"); set => _range.SetFormat("Interior.Color", value); }
-        public object Pattern { get => _range.GetFormat("Interior.Pattern"); set => _range.SetFormat("Interior.Pattern", value); }
-        public object PatternColor { get => _range.GetFormat("Interior.PatternColor"); set => _range.SetFormat("Interior.PatternColor", value); }
+    public class Interior : FormatView
+    {
+        internal Interior(Range range) : base(range, "Interior.") { }
+
+        public object Color { get => Get(nameof(Color)); set => Set(nameof(Color), value); }
+        public object Pattern { get => Get(nameof(Pattern)); set => Set(nameof(Pattern), value); }
+        public object PatternColor { get => Get(nameof(PatternColor)); set => Set(nameof(PatternColor), value); }
     }
 
     /// <summary>The border settings of one edge, or of all edges together for Borders itself.</summary>
-    public class Border
+    public class Border : FormatView
     {
-        private readonly Range _range;
-        private readonly string _prefix;
+        internal Border(Range range, string prefix) : base(range, prefix) { }
 
-        internal Border(Range range, string prefix)
-        {
-            _range = range;
-            _prefix = prefix;
-        }
-
-        public object LineStyle { get => _range.GetFormat(_prefix + "LineStyle"); set => _range.SetFormat(_prefix + "LineStyle", value); }
-        public object Weight { get => _range.GetFormat(_prefix + "Weight"); set => _range.SetFormat(_prefix + "Weight", value); }
-        public object Color { get => _range.GetFormat(_prefix + "Color"); set => _range.SetFormat(_prefix + "Color", value); }
+        public object LineStyle { get => Get(nameof(LineStyle)); set => Set(nameof(LineStyle), value); }
+        public object Weight { get => Get(nameof(Weight)); set => Set(nameof(Weight), value); }
+        public object Color { get => Get(nameof(Color)); set => Set(nameof(Color), value); }
     }
 
     public class Borders : Border
     {
-        private readonly Range _range;
+        internal Borders(Range range) : base(range, "Borders.") { }
 
-        internal Borders(Range range) : base(range, "Borders.") => _range = range;
-
-        public Border this[XlBordersIndex Index] => new Border(_range, "Borders." + Index + ".");
+        public Border this[XlBordersIndex Index] => new Border(Range, "Borders." + Index + ".");
     }
 
     public class Comment
