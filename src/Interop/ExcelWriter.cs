@@ -273,7 +273,11 @@ namespace ExcelAiAddin.Interop
             var app = GetApp();
             Worksheet ws = (Worksheet)app.ActiveSheet;
             Range r = ws.Range[rangeAddress];
-            r.Merge(merge);
+            // Merge's argument means "merge each row separately", so unmerging takes UnMerge.
+            if (merge)
+                r.Merge();
+            else
+                r.UnMerge();
         }
 
         // -------------------------------------------------------
@@ -656,13 +660,13 @@ namespace ExcelAiAddin.Interop
 
         /// <summary>
         /// Each list entry styles one side, applied in list order, so a later entry for the same
-        /// side overwrites an earlier one; anything that is not a List&lt;object&gt;, and any entry
-        /// that is not a dictionary, is skipped silently.
+        /// side overwrites an earlier one; anything that is not a list (the serializer gives an
+        /// ArrayList), and any entry that is not a dictionary, is skipped silently.
         /// </summary>
         private static void ApplyBorders(Range range, object bordersObj)
         {
             // Applies borders to specific sides: edgeLeft, edgeRight, edgeTop, edgeBottom, insideHorizontal, insideVertical
-            if (bordersObj is List<object> borders)
+            if (bordersObj is System.Collections.IList borders)
             {
                 foreach (var item in borders)
                 {

@@ -365,6 +365,8 @@ namespace Microsoft.Office.Interop.Excel
 
         public void Merge(object Across = null) => SetFormat("MergeCells", true);
 
+        public void UnMerge() => SetFormat("MergeCells", false);
+
         /// <summary>Nothing is drawn, so no picture reaches the clipboard.</summary>
         public object CopyPicture(XlPictureAppearance Appearance, XlCopyPictureFormat Format) => true;
 
