@@ -3,9 +3,8 @@
  * GetFormulas never throw: each returns a dictionary holding either its result under "values",
  * "formats" or "formulas", or the exception message under "error". CopyRangeAsImage copies a
  * bitmap of a range to the clipboard and saves it as a PNG, and reports the outcome as a string.
- * All of them obtain Excel
- * through GetApp, so a missing application surfaces as an exception caught on each method's error
- * path.
+ * All of them obtain Excel through GetApp, so a missing application surfaces as an exception caught
+ * on each method's error path.
  */
 using System;
 using System.Collections.Generic;

@@ -110,6 +110,18 @@ namespace ExcelAiAddin.Tests
         }
 
         [Fact]
+        public void ToolArgumentsConvertAnyJsonNumberButNoOtherType()
+        {
+            var args = Protocol.Serializer.Deserialize<Dictionary<string, object>>(
+                "{\"width\": 120.0, \"left\": 1e12, \"stacked\": \"true\"}");
+            Assert.True(Protocol.TryGetParam<int>(args, "width", out var width));
+            Assert.Equal(120, width);
+            Assert.False(Protocol.TryGetParam<int>(args, "left", out _));
+            Assert.False(Protocol.TryGetParam<bool>(args, "stacked", out _));
+            Assert.False(Protocol.TryGetParam<int>(args, "height", out _));
+        }
+
+        [Fact]
         public void UnknownPathGets404()
         {
             var resp = _f.Http.GetAsync($"http://localhost:{_f.Port}/nothing").Result;
