@@ -252,12 +252,11 @@ namespace ExcelAiAddin.Orchestrator
                     }
                 }
 
+                Dictionary<string, object> root = null;
                 if (!File.Exists(cachePath))
-                {
                     LogManager.Info("[CliOrchestrator] codex model catalog not found: " + cachePath);
-                }
-
-                var root = File.Exists(cachePath) ? _json.Deserialize<Dictionary<string, object>>(File.ReadAllText(cachePath)) : null;
+                else
+                    root = _json.Deserialize<Dictionary<string, object>>(File.ReadAllText(cachePath));
                 if (root != null && root.TryGetValue("models", out var modelsObj) && modelsObj is System.Collections.IEnumerable modelArr)
                 {
                     foreach (var item in modelArr)

@@ -337,7 +337,7 @@ namespace Microsoft.Office.Interop.Excel
             foreach (var cell in AllCells()) cell.Format[name] = value;
         }
 
-        public Font Font => new Font(this, "Font.");
+        public Font Font => new Font(this);
         public Interior Interior => new Interior(this);
         public Borders Borders => new Borders(this);
 
@@ -412,7 +412,7 @@ namespace Microsoft.Office.Interop.Excel
 
     public class Font : FormatView
     {
-        internal Font(Range range, string prefix) : base(range, prefix) { }
+        internal Font(Range range) : base(range, "Font.") { }
 
         public object Name { get => Get(nameof(Name)); set => Set(nameof(Name), value); }
         public object Size { get => Get(nameof(Size)); set => Set(nameof(Size), value); }
@@ -500,7 +500,7 @@ namespace Microsoft.Office.Interop.Excel
         internal Characters()
         {
             // The text's font is kept in a one-cell range of a sheet of its own.
-            Font = new Font(Microsoft.Office.Interop.Excel.Range.Parse(new Worksheet(null, ""), "A1", null), "");
+            Font = new Font(Microsoft.Office.Interop.Excel.Range.Parse(new Worksheet(null, ""), "A1", null));
         }
     }
 

@@ -17,7 +17,6 @@ namespace ExcelAiAddin.Tests
         public static readonly string Home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         public static readonly string ConfigHome = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
         public static readonly string DataHome = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-        public static readonly string StubCli;
         public static readonly string PathWithStubs;
 
         static TestEnvironment()
@@ -31,8 +30,7 @@ namespace ExcelAiAddin.Tests
             var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
             while (!Directory.Exists(Path.Combine(dir.FullName, "stubs", "cli")))
                 dir = dir.Parent;
-            StubCli = Path.Combine(dir.FullName, "stubs", "cli");
-            PathWithStubs = StubCli + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
+            PathWithStubs = Path.Combine(dir.FullName, "stubs", "cli") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
             Environment.SetEnvironmentVariable("PATH", PathWithStubs);
         }
 
