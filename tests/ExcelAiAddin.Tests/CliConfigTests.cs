@@ -72,7 +72,7 @@ namespace ExcelAiAddin.Tests
             }
             finally
             {
-                Environment.SetEnvironmentVariable("PATH", TestEnvironment.PathWithStubs);
+                Environment.SetEnvironmentVariable("PATH", TestEnvironment.PathWithClis);
             }
         }
 

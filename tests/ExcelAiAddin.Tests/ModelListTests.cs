@@ -19,9 +19,10 @@ namespace ExcelAiAddin.Tests
                 "{\n  // providers\n  \"provider\": { \"local\": { \"name\": \"Local\", \"models\": { \"m1\": { \"name\": \"Model One\" } } } }\n}");
             try
             {
+                // opencode also lists the providers it bundles.
                 var models = new CliOrchestrator { Backend = "opencode" }.LoadOpenCodeModels();
-                Assert.Equal("local/m1", Ids(models));
-                Assert.Equal("Model One", models[0].Name);
+                var local = Assert.Single(models, m => m.Provider == "local");
+                Assert.Equal("m1/Model One", local.ModelId + "/" + local.Name);
             }
             finally
             {

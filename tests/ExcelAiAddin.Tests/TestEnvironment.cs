@@ -8,8 +8,8 @@ namespace ExcelAiAddin.Tests
 {
     /// <summary>
     /// The test host starts with HOME and the XDG folders pointing at obj/test-home (see the
-    /// project file's run settings); this empties that folder once and puts the CLI stand-ins
-    /// first on PATH. Every test class calls Init before it touches a project class. Run without
+    /// project file's run settings); this empties that folder once and puts the real CLIs that
+    /// npm ci installs (node_modules/.bin) first on PATH. Every test class calls Init before it touches a project class. Run without
     /// those settings, the tests stop here rather than touch the real home.
     /// </summary>
     internal static class TestEnvironment
@@ -17,7 +17,7 @@ namespace ExcelAiAddin.Tests
         public static readonly string Home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         public static readonly string ConfigHome = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
         public static readonly string DataHome = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-        public static readonly string PathWithStubs;
+        public static readonly string PathWithClis;
 
         static TestEnvironment()
         {
@@ -28,10 +28,10 @@ namespace ExcelAiAddin.Tests
             Directory.CreateDirectory(DataHome);
 
             var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!Directory.Exists(Path.Combine(dir.FullName, "stubs", "cli")))
-                dir = dir.Parent;
-            PathWithStubs = Path.Combine(dir.FullName, "stubs", "cli") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
-            Environment.SetEnvironmentVariable("PATH", PathWithStubs);
+            while (!Directory.Exists(Path.Combine(dir.FullName, "node_modules", ".bin")))
+                dir = dir.Parent ?? throw new InvalidOperationException("Run npm ci first: node_modules/.bin holds the CLIs");
+            PathWithClis = Path.Combine(dir.FullName, "node_modules", ".bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", PathWithClis);
         }
 
         public static void Init() { }
