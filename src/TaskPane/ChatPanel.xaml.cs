@@ -354,7 +354,7 @@ namespace ExcelAiAddin.TaskPane
                             // No browser folder is given here, so the installed runtime is used
                             // with the same local profile folder.
                             env = await Microsoft.Web.WebView2.Core.CoreWebView2Environment.CreateAsync(
-                                userDataFolder, null, null);
+                                null, userDataFolder, null);
                         }
                         // The control is bound only to the environment created above; if this
                         // throws, the fallback below runs.
@@ -374,7 +374,7 @@ namespace ExcelAiAddin.TaskPane
                             System.IO.Path.GetTempPath(),
                             "ExcelAiAddin", "WebView2-" + Guid.NewGuid().ToString("N"));
                         var env = await Microsoft.Web.WebView2.Core.CoreWebView2Environment.CreateAsync(
-                            fallbackFolder, null, null);
+                            null, fallbackFolder, null);
                         await ChatView.EnsureCoreWebView2Async(env);
                     }
                 }
