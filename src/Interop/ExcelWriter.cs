@@ -12,6 +12,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using Microsoft.Office.Interop.Excel;
 using Core = Microsoft.Office.Core;
 using ExcelAiAddin.Utils;
@@ -103,6 +104,17 @@ namespace ExcelAiAddin.Interop
                 // sees the COM error itself rather than a wrapper.
                 throw;
             }
+        }
+
+        /// <summary>
+        /// Turns an action's list value into WriteRange's rows: a list whose first entry is a list
+        /// is taken as rows, so [[1,2],[3,4]] gives two rows; any other list is one row.
+        /// </summary>
+        private static object[][] ToRows(System.Collections.IList list)
+        {
+            if (list.Count > 0 && list[0] is System.Collections.IList)
+                return list.Cast<System.Collections.IList>().Select(row => row.Cast<object>().ToArray()).ToArray();
+            return new[] { list.Cast<object>().ToArray() };
         }
 
         // -------------------------------------------------------
@@ -335,14 +347,12 @@ namespace ExcelAiAddin.Interop
                         {
                             // value can be a 2-D array { {"A1","B2"},{"C3","D4"} } or 1-D { "A1","B2" }
                             object val = action.ContainsKey("value") ? action["value"] : null;
-                            // Only a jagged object[][] counts as 2-D and a List<object> as one
-                            // row, so [1,2,3] written at "A1" fills A1:C1; anything else is
-                            // written as its ToString text into one cell, and a missing value
-                            // writes an empty string.
-                            if (val is object[][] twoD)
-                                WriteRange(rangeAddr, twoD);
-                            else if (val is List<object> lst)
-                                WriteRange(rangeAddr, new[] { lst.ToArray() });
+                            // Any list counts (the serializer gives ArrayLists): a list of lists
+                            // is rows and columns and a flat list one row, so [1,2,3] written at
+                            // "A1" fills A1:C1; anything else is written as its ToString text
+                            // into one cell, and a missing value writes an empty string.
+                            if (val is System.Collections.IList list)
+                                WriteRange(rangeAddr, ToRows(list));
                             else
                                 WriteRange(rangeAddr, new[] { new[] { val?.ToString() ?? string.Empty } });
                             res["status"] = "ok";
@@ -355,12 +365,10 @@ namespace ExcelAiAddin.Interop
                             // value can be a 2-D array { {"=A1+B1","=C4"} } or 1-D { "=A1+B1","=C4" }
                             object val = action.ContainsKey("value") ? action["value"] : null;
                             // Same value-shape rules as the write branch, but with asFormula set,
-                            // so a single "=SUM(A1:A3)" becomes one formula cell and a list
-                            // becomes a row of formulas.
-                            if (val is object[][] twoD)
-                                WriteRange(rangeAddr, twoD, true);
-                            else if (val is List<object> lst)
-                                WriteRange(rangeAddr, new[] { lst.ToArray() }, true);
+                            // so a single "=SUM(A1:A3)" becomes one formula cell, a list a row
+                            // of formulas and a list of lists rows of them.
+                            if (val is System.Collections.IList list)
+                                WriteRange(rangeAddr, ToRows(list), true);
                             else
                                 WriteRange(rangeAddr, new[] { new[] { val?.ToString() ?? string.Empty } }, true);
                             res["status"] = "ok";
@@ -1014,6 +1022,15 @@ namespace ExcelAiAddin.Interop
                 {
                     var ws = (Worksheet)app.ActiveSheet;
                     var msoShape = ParseShapeType(shapeType);
+
+                    // A range places the shape at its top-left corner when left and top are both
+                    // left out (they then arrive as 0).
+                    if (!string.IsNullOrEmpty(rangeAddress) && left == 0 && top == 0)
+                    {
+                        var anchor = ws.Range[rangeAddress];
+                        left = Convert.ToInt32(anchor.Left);
+                        top = Convert.ToInt32(anchor.Top);
+                    }
 
                     // Handle textbox specially
                     if (msoShape == Core.MsoAutoShapeType.msoShapeRectangle && shapeType?.ToLower() == "textbox")

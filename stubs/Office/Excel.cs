@@ -263,6 +263,10 @@ namespace Microsoft.Office.Interop.Excel
             return topLeft + ":" + c + ColumnLetters(_col + _cols - 1) + r + (_row + _rows - 1);
         }
 
+        /// <summary>Position in points, with every column 48 points wide and every row 15 high (Excel's defaults).</summary>
+        public object Left => (_col - 1) * 48.0;
+        public object Top => (_row - 1) * 15.0;
+
         public int Count => _part == Part.Rows ? _rows : _part == Part.Columns ? _cols : _rows * _cols;
         public Range Rows => new Range(Worksheet, _row, _col, _rows, _cols, Part.Rows);
         public Range Columns => new Range(Worksheet, _row, _col, _rows, _cols, Part.Columns);
