@@ -9,8 +9,9 @@ namespace ExcelAiAddin.Tests
     /// <summary>
     /// The test host starts with HOME and the XDG folders pointing at obj/test-home (see the
     /// project file's run settings); this empties that folder once and puts the real CLIs that
-    /// npm ci installs (node_modules/.bin) first on PATH. Every test class calls Init before it touches a project class. Run without
-    /// those settings, the tests stop here rather than touch the real home.
+    /// npm installs (node_modules/.bin) first on PATH. Every test class calls Init before it
+    /// touches a project class. Run without those settings, the tests stop here rather than touch
+    /// the real home.
     /// </summary>
     internal static class TestEnvironment
     {
@@ -29,7 +30,7 @@ namespace ExcelAiAddin.Tests
 
             var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
             while (!Directory.Exists(Path.Combine(dir.FullName, "node_modules", ".bin")))
-                dir = dir.Parent ?? throw new InvalidOperationException("Run npm ci first: node_modules/.bin holds the CLIs");
+                dir = dir.Parent ?? throw new InvalidOperationException("Run npm install first: node_modules/.bin holds the CLIs");
             PathWithClis = Path.Combine(dir.FullName, "node_modules", ".bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
             Environment.SetEnvironmentVariable("PATH", PathWithClis);
         }
