@@ -127,6 +127,9 @@ namespace ExcelAiAddin.Orchestrator
 
         private static int _nextJsonRpcId = 1;
 
+        // Ids of opencode's user messages, whose text parts echo the prompt and are not the answer.
+        private readonly HashSet<string> _userMessageIds = new HashSet<string>();
+
         // Accumulated reasoning text from Codex reasoning/textDelta notifications, reset at the start of each turn.
         private readonly StringBuilder _codexReasoning = new StringBuilder();
 
@@ -740,7 +743,7 @@ namespace ExcelAiAddin.Orchestrator
                 {
                     try
                     {
-                        var request = new HttpRequestMessage(HttpMethod.Get, BaseUrl + "/api/event");
+                        var request = new HttpRequestMessage(HttpMethod.Get, BaseUrl + "/event");
 
                         using (var response = await _sseHttpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, _sseCts.Token))
                         {
@@ -1920,6 +1923,9 @@ namespace ExcelAiAddin.Orchestrator
             {
                 var data = evt.Data;
                 if (data == null) return;
+                // The status and diff are read from inside opencode's "properties" wrapper.
+                if ((evt.Type == "session.status" || evt.Type == "session.diff") &&
+                    data.TryGetValue("properties", out var wrapped) && wrapped is Dictionary<string, object> props) data = props;
 
                 LogManager.Info("[Session:" + sessionID + "] Event: " + evt.Type);
 
@@ -2042,7 +2048,7 @@ namespace ExcelAiAddin.Orchestrator
 
             string partType = ExtractValue(part, "type");
 
-            if (partType == "text")
+            if (partType == "text" && !_userMessageIds.Contains(ExtractValue(part, "messageID")))
             {
                 string text = ExtractValue(part, "text");
                 if (!string.IsNullOrEmpty(text))
@@ -2135,6 +2141,7 @@ namespace ExcelAiAddin.Orchestrator
                      props["info"] is Dictionary<string, object> pi)
                 info = pi;
             if (info == null) return;
+            if (ExtractValue(info, "role") == "user") _userMessageIds.Add(ExtractValue(info, "id"));
 
             if (info.ContainsKey("parts") && info["parts"] is System.Collections.IEnumerable parts)
             {
