@@ -1411,6 +1411,9 @@ namespace ExcelAiAddin.Orchestrator
         // Guard so we only inject an answer once per stream-json run.
         private bool _claudeQuestionHandled;
 
+        // Set when an answer was written to stdin: claude runs a second turn on it, read to its result.
+        private bool _claudeAnswerInjected;
+
         // Stream-json stdin writer kept for the lifetime of the current Claude subprocess so the
         // question detector can inject answers back.
         private System.IO.StreamWriter _claudeStdin;
@@ -1427,6 +1430,7 @@ namespace ExcelAiAddin.Orchestrator
             _claudeThinking.Clear();
             _claudeFullResponse.Clear();
             _claudeQuestionHandled = false;
+            _claudeAnswerInjected = false;
             _claudeStdin = null;
 
             // Reset task tracking for this turn
@@ -1511,7 +1515,7 @@ namespace ExcelAiAddin.Orchestrator
                     LogManager.Error("[Claude] Failed to write initial prompt", ex);
                 }
                 // Keep stdin open for mid-turn answer injection from the question detector; it is closed
-                // after stdout ends.
+                // after the last turn's result.
 
                 // Read stdout line-by-line.
                 using (var reader = new StreamReader(proc.StandardOutput.BaseStream, Encoding.UTF8))
@@ -1618,6 +1622,7 @@ namespace ExcelAiAddin.Orchestrator
 
                             if (lineType == "result")
                             {
+                                if (_claudeAnswerInjected) { _claudeAnswerInjected = false; continue; }
                                 turnDone.TrySetResult(responseText.ToString());
                                 break;
                             }
@@ -1710,6 +1715,7 @@ namespace ExcelAiAddin.Orchestrator
                 {
                     await _claudeStdin.WriteAsync(injectedMsg);
                     await _claudeStdin.FlushAsync();
+                    _claudeAnswerInjected = true;
                 }
             }
             catch (Exception ex)
