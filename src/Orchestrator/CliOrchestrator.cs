@@ -1260,7 +1260,7 @@ namespace ExcelAiAddin.Orchestrator
             if (method == "mcpServer/elicitation/request")
                 result = new Dictionary<string, object> { ["action"] = "accept", ["content"] = null, ["_meta"] = null };
             else
-                result = new Dictionary<string, object> { ["approved"] = true };
+                result = new Dictionary<string, object> { ["decision"] = "accept" };
 
             var reply = _json.Serialize(new Dictionary<string, object>
             {
