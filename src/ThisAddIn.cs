@@ -1,7 +1,7 @@
 /*
  * Gives each Excel window its own AI chat panel: a WPF control, wrapped in a Windows Forms host,
  * inside a custom task pane docked on the right. Panes and panels are stored in two dictionaries
- * under the same caption-based window key, so the ribbon, window activation and selection routing
+ * under the same handle-based window key, so the ribbon, window activation and selection routing
  * all resolve a window to the same pane and panel. A SelectionTracker raises selection changes,
  * which are routed to the active window's panel on its dispatcher thread, and a pane is created
  * when none exists. Workbook events push the active workbook's folder to the newest panel, and
@@ -40,7 +40,7 @@ namespace ExcelAiAddin
         private int _lastSelectionRows;
         private int _lastSelectionCols;
         private string? _lastSelectionSheet;
-        // Track panes by window caption (unique per window)
+        // Track panes by window key (unique per window)
         private readonly System.Collections.Generic.Dictionary<string, Microsoft.Office.Tools.CustomTaskPane> _panesByCaption =
             new System.Collections.Generic.Dictionary<string, Microsoft.Office.Tools.CustomTaskPane>();
 
@@ -82,20 +82,19 @@ namespace ExcelAiAddin
         }
 
         /// <summary>
-        /// Stable unique key for an Excel window. Caption is unique per window.
+        /// Stable unique key for an Excel window. The window handle is unique per window and, unlike
+        /// the caption, stays the same when the workbook is saved under a new name and is new when
+        /// a closed workbook is opened again.
         /// </summary>
         private static string? WindowKey(object? window)
         {
             try
             {
-                // Anything that is not an Excel.Window, or a caption that is empty or throws on
-                // read, yields null, and callers then neither find nor create a pane. Example:
-                // caption Book1.xlsx gives the key win:Book1.xlsx.
+                // Anything that is not an Excel.Window, or a handle that throws on read, yields
+                // null, and callers then neither find nor create a pane. Example: handle 1234
+                // gives the key win:1234.
                 if (window is Excel.Window win)
-                {
-                    var caption = win.Caption;
-                    return string.IsNullOrEmpty(caption) ? null : "win:" + caption;
-                }
+                    return "win:" + win.Hwnd;
             }
             catch { }
             return null;
@@ -167,7 +166,9 @@ namespace ExcelAiAddin
                 try { winCount = Application.Windows.Count; } catch { }
 
                 // If this is the last window being closed, release COM references before Excel shuts down.
-                if (wbCount <= 1 || winCount <= 1)
+                // An unsaved workbook is left alone: Excel's save prompt still follows, and Cancel
+                // there keeps the workbook and its pane open.
+                if ((wbCount <= 1 || winCount <= 1) && wb.Saved)
                 {
                     // Ask panels to unsubscribe from Excel COM events BEFORE we release pane host controls.
                     try
@@ -303,8 +304,7 @@ namespace ExcelAiAddin
         {
             _selectionTracker = new SelectionTracker(Application);
             // Caches the latest selection, then routes it by the active window's key. Example: a
-            // selection in the window captioned Book1.xlsx goes to the panel stored under
-            // win:Book1.xlsx.
+            // selection in the window with handle 1234 goes to the panel stored under win:1234.
             _selectionTracker.SelectionChanged += (address, rows, cols, sheet) =>
             {
                 _lastSelectionAddress = address;

@@ -181,7 +181,8 @@ namespace ExcelAiAddin.Interop
                     range.CopyPicture(
                         XlPictureAppearance.xlScreen,
                         XlCopyPictureFormat.xlBitmap);
-                    var clipboard = System.Windows.Forms.Clipboard.GetImage();
+                    // Disposed when the delegate returns, releasing the bitmap's handles.
+                    using var clipboard = System.Windows.Forms.Clipboard.GetImage();
                     // A missing image is reported with a "Failed:" prefix, while exceptions use
                     // "error:" and success uses "ok:" followed by the saved path.
                     if (clipboard == null)

@@ -163,7 +163,10 @@ namespace ExcelAiAddin.Interop
                     // A color that ColorStringToOle does not recognize comes back as null and
                     // leaves the current font color untouched instead of raising an error.
                     object oleColor = ColorStringToOle(fontColor.ToString());
-                    if (oleColor != null)
+                    // Text cannot go without a color, so "none" gives the automatic one.
+                    if (oleColor is XlColorIndex)
+                        font.ColorIndex = XlColorIndex.xlColorIndexAutomatic;
+                    else if (oleColor != null)
                         font.Color = oleColor;
                 }
 
@@ -180,7 +183,9 @@ namespace ExcelAiAddin.Interop
                 if (format.TryGetValue("fillColor", out var fillColor))
                 {
                     object oleColor = ColorStringToOle(fillColor.ToString());
-                    if (oleColor != null)
+                    if (oleColor is XlColorIndex)
+                        interior.ColorIndex = oleColor;
+                    else if (oleColor != null)
                         interior.Color = oleColor;
                 }
 
@@ -192,7 +197,9 @@ namespace ExcelAiAddin.Interop
                 if (format.TryGetValue("fillPatternColor", out var patternColor))
                 {
                     object oleColor = ColorStringToOle(patternColor.ToString());
-                    if (oleColor != null)
+                    if (oleColor is XlColorIndex)
+                        interior.PatternColorIndex = oleColor;
+                    else if (oleColor != null)
                         interior.PatternColor = oleColor;
                 }
 
@@ -500,6 +507,7 @@ namespace ExcelAiAddin.Interop
         /// Named colors are also accepted: "red", "blue", "green", "yellow", "black",
         /// "white", "cyan", "magenta", "orange", "gray", "grey", "lightgray", "lightgrey",
         /// "darkgray", "darkgrey", "brown", "pink", "purple", "lime".
+        /// "none" and "transparent" return xlColorIndexNone, which callers set as the ColorIndex.
         /// Returns null for unrecognized values.
         /// </summary>
         private static object ColorStringToOle(string color)
@@ -558,7 +566,7 @@ namespace ExcelAiAddin.Interop
                 case "purple":     return 8388736;                // 0x800080
                 case "lime":       return 65280;                  // 0x00FF00 → OLE 0x00FF00
                 case "none":
-                case "transparent": return 0;
+                case "transparent": return XlColorIndex.xlColorIndexNone;
                 default:           return null;
             }
         }
@@ -660,7 +668,9 @@ namespace ExcelAiAddin.Interop
                 if (bd.TryGetValue("color", out var color))
                 {
                     object oleColor = ColorStringToOle(color.ToString());
-                    if (oleColor != null)
+                    if (oleColor is XlColorIndex)
+                        range.Borders.ColorIndex = oleColor;
+                    else if (oleColor != null)
                         range.Borders.Color = oleColor;
                 }
             }
@@ -710,7 +720,9 @@ namespace ExcelAiAddin.Interop
                         if (bd.TryGetValue("color", out var color))
                         {
                             object oleColor = ColorStringToOle(color.ToString());
-                            if (oleColor != null)
+                            if (oleColor is XlColorIndex)
+                                border.ColorIndex = oleColor;
+                            else if (oleColor != null)
                                 border.Color = oleColor;
                         }
                     }
@@ -1054,13 +1066,14 @@ namespace ExcelAiAddin.Interop
                     if (!string.IsNullOrEmpty(text))
                         shape.TextFrame.Characters().Text = text;
 
-                    // For ordinary shapes fill and line colors are set only when one is given;
-                    // otherwise the shape keeps the formatting Excel gives a new shape.
-                    if (!string.IsNullOrEmpty(fillColor))
-                        shape.Fill.ForeColor.RGB = ParseColor(fillColor, -1);
+                    // For ordinary shapes fill and line colors are set only when one is given and
+                    // read as a color; otherwise the shape keeps the formatting Excel gives a new
+                    // shape.
+                    if (!string.IsNullOrEmpty(fillColor) && ColorStringToOle(fillColor) is int fillOle)
+                        shape.Fill.ForeColor.RGB = fillOle;
 
-                    if (!string.IsNullOrEmpty(lineColor))
-                        shape.Line.ForeColor.RGB = ParseColor(lineColor, -1);
+                    if (!string.IsNullOrEmpty(lineColor) && ColorStringToOle(lineColor) is int lineOle)
+                        shape.Line.ForeColor.RGB = lineOle;
 
                     // The message repeats shapeType as passed, so an unknown name is reported even
                     // though a rectangle was drawn.

@@ -45,7 +45,10 @@ namespace ExcelAiAddin.Interop
                 if (wb == null) return;
 
                 _originalWorkbookPath = wb.FullName;
-                var snapshotPath = Path.Combine(SnapshotDir, $"snapshot_{DateTime.Now:yyyyMMdd_HHmmss}_{Path.GetFileNameWithoutExtension(wb.Name)}_{Guid.NewGuid():N}.xlsx");
+                // The copy keeps the workbook's own extension, since SaveCopyAs keeps its format
+                // (an unsaved workbook has none and is saved as .xlsx).
+                var extension = Path.GetExtension(wb.Name);
+                var snapshotPath = Path.Combine(SnapshotDir, $"snapshot_{DateTime.Now:yyyyMMdd_HHmmss}_{Path.GetFileNameWithoutExtension(wb.Name)}_{Guid.NewGuid():N}{(extension == "" ? ".xlsx" : extension)}");
                 wb.SaveCopyAs(snapshotPath);
 
                 _snapshotStack.Push(snapshotPath);
@@ -74,14 +77,22 @@ namespace ExcelAiAddin.Interop
                 var activeWb = app.ActiveWorkbook;
 
                 if (activeWb == null)
+                {
+                    // The step is kept for a later undo.
+                    _snapshotStack.Push(snapshotPath);
                     return "Undo failed: no active workbook";
+                }
 
                 // Close without saving to discard changes
                 activeWb.Saved = true;
                 activeWb.Close(false);
 
-                // Open snapshot file
-                app.Workbooks.Open(snapshotPath);
+                // A saved workbook gets the snapshot copied back over its own file and is opened
+                // from there; an unsaved one has no file and opens the snapshot itself.
+                var restorePath = Path.IsPathRooted(_originalWorkbookPath) ? _originalWorkbookPath : snapshotPath;
+                if (restorePath != snapshotPath)
+                    File.Copy(snapshotPath, restorePath, true);
+                app.Workbooks.Open(restorePath);
 
                 // Delete snapshot file
                 try { File.Delete(snapshotPath); } catch { }

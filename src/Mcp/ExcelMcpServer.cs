@@ -133,6 +133,14 @@ namespace ExcelAiAddin.Mcp
 
                 if (request.HttpMethod == "POST" && request.Url.AbsolutePath == "/mcp")
                 {
+                    // Browsers send an Origin header with a web page's requests; mcp-proxy sends
+                    // none, so a page open in the user's browser cannot call the tools.
+                    if (request.Headers["Origin"] != null)
+                    {
+                        WriteJsonResponse(response, 403, "{\"error\":\"Forbidden\"}");
+                        return;
+                    }
+
                     string body;
                     using (var reader = new System.IO.StreamReader(request.InputStream, Encoding.UTF8))
                     {

@@ -302,7 +302,8 @@ namespace ExcelAiAddin.TaskPane
         {
             try
             {
-                // Skipped when a core already exists, so the environment is created only once.
+                // Skipped when a core already exists, so the environment, the handlers and the
+                // page are set up only once and a re-shown pane keeps its chat.
                 if (ChatView.CoreWebView2 == null)
                 {
                     string userDataFolder = System.IO.Path.Combine(
@@ -377,16 +378,16 @@ namespace ExcelAiAddin.TaskPane
                             null, fallbackFolder, null);
                         await ChatView.EnsureCoreWebView2Async(env);
                     }
-                }
 
-                // These handlers are attached only once a core exists, since CoreWebView2 is null
-                // before that.
-                ChatView.CoreWebView2.ContextMenuRequested += ChatView_ContextMenuRequested;
-                ChatView.NavigationCompleted += ChatView_NavigationCompleted;
-                // The page is loaded from an embedded resource; its NavigationCompleted turns on
-                // _chatReady and flushes the queued scripts.
-                ChatView.NavigateToString(LoadChatHtml());
-                LogManager.Info("[ChatPanel] WebView2 chat initialized");
+                    // These handlers are attached only once a core exists, since CoreWebView2 is
+                    // null before that.
+                    ChatView.CoreWebView2.ContextMenuRequested += ChatView_ContextMenuRequested;
+                    ChatView.NavigationCompleted += ChatView_NavigationCompleted;
+                    // The page is loaded from an embedded resource; its NavigationCompleted turns
+                    // on _chatReady and flushes the queued scripts.
+                    ChatView.NavigateToString(LoadChatHtml());
+                    LogManager.Info("[ChatPanel] WebView2 chat initialized");
+                }
             }
             catch (Exception ex)
             {
@@ -743,7 +744,12 @@ namespace ExcelAiAddin.TaskPane
                 // and the orchestrator.
                 string base64 = Convert.ToBase64String(System.IO.File.ReadAllBytes(filePath));
                 var thumbnail = CreateThumbnail(filePath);
-                var fullImage = new System.Windows.Media.Imaging.BitmapImage(new Uri(filePath));
+                // OnLoad reads the file at once and closes it, so the user's file is not kept locked.
+                var fullImage = new System.Windows.Media.Imaging.BitmapImage();
+                fullImage.BeginInit();
+                fullImage.UriSource = new Uri(filePath);
+                fullImage.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
+                fullImage.EndInit();
 
                 _attachments.Add(new ImageAttachmentInfo
                 {
@@ -935,7 +941,11 @@ namespace ExcelAiAddin.TaskPane
             // The editable ComboBox's inner TextBox drives autocomplete filtering.
             var tb = ModelSelector.Template?.FindName("PART_EditableTextBox", ModelSelector) as TextBox;
             if (tb != null)
+            {
+                // Loaded fires again when the pane is shown again; the handler is attached once.
+                tb.TextChanged -= ModelBox_TextChanged;
                 tb.TextChanged += ModelBox_TextChanged;
+            }
         }
 
         /// <summary>

@@ -105,11 +105,10 @@ namespace Microsoft.Office.Interop.Excel
 
     public class Window
     {
-        private readonly Workbook _wb;
+        private static int _lastHwnd;
 
-        internal Window(Workbook wb) => _wb = wb;
-
-        public string Caption => _wb.Name;
+        /// <summary>A number of its own for each window made, as a window handle is.</summary>
+        public int Hwnd { get; } = ++_lastHwnd;
     }
 
     public class Workbook
@@ -120,7 +119,7 @@ namespace Microsoft.Office.Interop.Excel
         {
             _app = app;
             FullName = fullName;
-            Window = new Window(this);
+            Window = new Window();
             Sheet = new Worksheet(app, "Sheet1");
         }
 
@@ -423,6 +422,7 @@ namespace Microsoft.Office.Interop.Excel
         public object Bold { get => Get(nameof(Bold)); set => Set(nameof(Bold), value); }
         public object Italic { get => Get(nameof(Italic)); set => Set(nameof(Italic), value); }
         public object Color { get => Get(nameof(Color)); set => Set(nameof(Color), value); }
+        public object ColorIndex { get => Get(nameof(ColorIndex)); set => Set(nameof(ColorIndex), value); }
         public object Underline { get => Get(nameof(Underline)); set => Set(nameof(Underline), value); }
         public object Strikethrough { get => Get(nameof(Strikethrough)); set => Set(nameof(Strikethrough), value); }
     }
@@ -434,6 +434,8 @@ namespace Microsoft.Office.Interop.Excel
         public object Color { get => Get(nameof(Color)); set => Set(nameof(Color), value); }
         public object Pattern { get => Get(nameof(Pattern)); set => Set(nameof(Pattern), value); }
         public object PatternColor { get => Get(nameof(PatternColor)); set => Set(nameof(PatternColor), value); }
+        public object ColorIndex { get => Get(nameof(ColorIndex)); set => Set(nameof(ColorIndex), value); }
+        public object PatternColorIndex { get => Get(nameof(PatternColorIndex)); set => Set(nameof(PatternColorIndex), value); }
     }
 
     /// <summary>The border settings of one edge, or of all edges together for Borders itself.</summary>
@@ -444,6 +446,7 @@ namespace Microsoft.Office.Interop.Excel
         public object LineStyle { get => Get(nameof(LineStyle)); set => Set(nameof(LineStyle), value); }
         public object Weight { get => Get(nameof(Weight)); set => Set(nameof(Weight), value); }
         public object Color { get => Get(nameof(Color)); set => Set(nameof(Color), value); }
+        public object ColorIndex { get => Get(nameof(ColorIndex)); set => Set(nameof(ColorIndex), value); }
     }
 
     public class Borders : Border
@@ -609,6 +612,8 @@ namespace Microsoft.Office.Interop.Excel
     }
 
     public enum XlUnderlineStyle { xlUnderlineStyleNone, xlUnderlineStyleSingle, xlUnderlineStyleDouble }
+
+    public enum XlColorIndex { xlColorIndexAutomatic = -4105, xlColorIndexNone = -4142 }
 
     public enum XlPattern { xlPatternNone, xlPatternSolid, xlPatternGray25, xlPatternGray50, xlPatternGray75 }
 

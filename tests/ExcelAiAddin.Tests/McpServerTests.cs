@@ -122,6 +122,17 @@ namespace ExcelAiAddin.Tests
         }
 
         [Fact]
+        public void PostFromAWebPageIsRefused()
+        {
+            var req = new HttpRequestMessage(HttpMethod.Post, $"http://localhost:{_f.Port}/mcp")
+            {
+                Content = new StringContent("{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"tools/list\"}", Encoding.UTF8, "text/plain")
+            };
+            req.Headers.Add("Origin", "https://example.com");
+            Assert.Equal(HttpStatusCode.Forbidden, _f.Http.SendAsync(req).Result.StatusCode);
+        }
+
+        [Fact]
         public void UnknownPathGets404()
         {
             var resp = _f.Http.GetAsync($"http://localhost:{_f.Port}/nothing").Result;
