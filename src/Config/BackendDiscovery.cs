@@ -2,9 +2,10 @@
  * Publishes the local tool server address and registers the server in the opencode user
  * configuration. WriteConfig stores a one-line JSON file holding the localhost URL for the given
  * port under the roaming application data folder. RegisterWithOpenCode builds an entry that
- * launches the proxy executable. It either merges that entry as the whole mcp value into an
- * existing opencode.jsonc or writes it as a fresh file, and reformats the result through
- * BeautifyJson. Both methods log and swallow every exception, so callers never see a failure.
+ * launches the proxy executable. It either merges that entry under mcp into an existing
+ * opencode.jsonc, keeping the other servers there, or writes it as a fresh file, and reformats
+ * the result through BeautifyJson. Both methods log and swallow every exception, so callers never
+ * see a failure.
  */
 using System;
 using System.IO;
@@ -120,11 +121,14 @@ namespace ExcelAiAddin.Config
                         // Parse existing config and set "mcp" key (preserves other top-level keys)
                         var existing = ser.Deserialize<System.Collections.Generic.Dictionary<string, object>>(existingContent);
                         // Round-tripping through the serializer turns the anonymous object into
-                        // the same dictionary shape the deserializer produces. The whole mcp value
-                        // is replaced, so other entries under mcp are not kept. If the existing
-                        // text does not parse, the exception jumps to the catch and the file is
-                        // left unwritten.
-                        existing["mcp"] = ser.Deserialize<object>(ser.Serialize(mcpConfig.mcp));
+                        // the same dictionary shape the deserializer produces. Only the excel-ai
+                        // entry under mcp is set, so the user's other servers are kept. If the
+                        // existing text does not parse, the exception jumps to the catch and the
+                        // file is left unwritten.
+                        var mcp = existing.TryGetValue("mcp", out var existingMcp) && existingMcp is System.Collections.Generic.Dictionary<string, object> mcpDict
+                            ? mcpDict : new System.Collections.Generic.Dictionary<string, object>();
+                        mcp["excel-ai"] = ser.Deserialize<object>(ser.Serialize(mcpConfig.mcp.excel_ai));
+                        existing["mcp"] = mcp;
                         result = ser.Serialize(existing);
                         result = result.Replace("\"excel_ai\"", "\"excel-ai\""); // underscore->hyphen for opencode
                         result = BeautifyJson(result);
@@ -156,12 +160,15 @@ namespace ExcelAiAddin.Config
             int indent = 0;
             string result = "";
             bool inString = false;
+            bool escaped = false;
 
             for (int i = 0; i < json.Length; i++)
             {
                 char c = json[i];
-                if (c == '"' && (i == 0 || json[i - 1] != '\\'))
+                if (c == '"' && !escaped)
                     inString = !inString;
+                // A backslash inside a string escapes the next character, unless it is itself escaped.
+                escaped = inString && c == '\\' && !escaped;
 
                 if (!inString)
                 {

@@ -456,7 +456,7 @@ namespace ExcelAiAddin.Config
         /// <summary>
         /// Parses opencode.jsonc after stripping comments, adds or replaces only the excel-ai entry
         /// under mcp, and writes the whole config back without comments. A file that fails to parse
-        /// is replaced by a fresh config holding just the mcp entry.
+        /// is left as it is and the error goes to the caller.
         /// </summary>
         private static void RegisterWithOpenCode(string configPath, string proxyPath)
         {
@@ -476,7 +476,8 @@ namespace ExcelAiAddin.Config
                     }
                     catch (Exception ex)
                     {
-                        Utils.LogManager.Warn("[CliConfig] opencode.jsonc parse failed (falling back to fresh): " + ex.Message);
+                        Utils.LogManager.Warn("[CliConfig] opencode.jsonc parse failed (left unchanged): " + ex.Message);
+                        throw;
                     }
                 }
 
@@ -693,11 +694,14 @@ namespace ExcelAiAddin.Config
             int indent = 0;
             string result = "";
             bool inString = false;
+            bool escaped = false;
             for (int i = 0; i < json.Length; i++)
             {
                 char c = json[i];
-                if (c == '"' && (i == 0 || json[i - 1] != '\\'))
+                if (c == '"' && !escaped)
                     inString = !inString;
+                // A backslash inside a string escapes the next character, unless it is itself escaped.
+                escaped = inString && c == '\\' && !escaped;
                 if (!inString)
                 {
                     if (c == '{' || c == '[') { result += c + "\n" + new string(' ', (indent + 1) * 2); indent++; continue; }

@@ -371,7 +371,17 @@ namespace ExcelAiAddin.Orchestrator
 
                 if (Backend == "codex")
                 {
-                    EnsureCodexServerRunning();
+                    try
+                    {
+                        EnsureCodexServerRunning();
+                    }
+                    catch
+                    {
+                        // The app-server that failed to connect or initialize is stopped, so a
+                        // retry does not leave it running.
+                        CleanupServer();
+                        throw;
+                    }
                     _serverBackend = "codex";
                     return;
                 }
@@ -525,12 +535,14 @@ namespace ExcelAiAddin.Orchestrator
             });
 
             // Wait for WebSocket to accept connections.
-            var testWs = new ClientWebSocket();
+            ClientWebSocket testWs = null;
             Exception connectEx = null;
             for (int i = 0; i < 30; i++)
             {
                 try
                 {
+                    // A ClientWebSocket connects only once, so each attempt takes a new one.
+                    testWs = new ClientWebSocket();
                     var cts = new CancellationTokenSource(3000);
                     testWs.ConnectAsync(new Uri($"ws://127.0.0.1:{_serverPort}"), cts.Token).GetAwaiter().GetResult();
                     connectEx = null;
@@ -539,6 +551,7 @@ namespace ExcelAiAddin.Orchestrator
                 catch (Exception ex)
                 {
                     connectEx = ex;
+                    testWs.Dispose();
                     // not ready yet
                 }
                 Thread.Sleep(1000);
@@ -671,16 +684,17 @@ namespace ExcelAiAddin.Orchestrator
         private static async Task<string> ReadWebSocketMessage(ClientWebSocket ws)
         {
             var buffer = new byte[65536];
-            var result = new StringBuilder();
+            // The bytes of all frames are decoded together, so a character split across frames stays whole.
+            var result = new MemoryStream();
 
             WebSocketReceiveResult wsResult;
             do
             {
                 wsResult = await ws.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
-                result.Append(Encoding.UTF8.GetString(buffer, 0, wsResult.Count));
+                result.Write(buffer, 0, wsResult.Count);
             } while (!wsResult.EndOfMessage);
 
-            return result.ToString();
+            return Encoding.UTF8.GetString(result.ToArray());
         }
 
         private static string ExtractJsonValue(string json, string path)
@@ -976,10 +990,10 @@ namespace ExcelAiAddin.Orchestrator
                     fullPrompt += prompt;
 
                     if (Backend == "codex")
-                        return await SendPromptCodexAsync(fullPrompt, images);
+                        return await SendPromptCodexAsync(fullPrompt, images, cancelToken);
 
                     if (Backend == "claude")
-                        return await SendPromptClaudeAsync(fullPrompt, images);
+                        return await SendPromptClaudeAsync(fullPrompt, images, cancelToken);
 
                     // Create a dedicated session
                     string sessionID = await CreateSession();
@@ -1095,7 +1109,7 @@ namespace ExcelAiAddin.Orchestrator
             });
         }
 
-        private async Task<string> SendPromptCodexAsync(string fullPrompt, List<ImageAttachmentInfo> images = null)
+        private async Task<string> SendPromptCodexAsync(string fullPrompt, List<ImageAttachmentInfo> images = null, CancellationToken cancelToken = default)
         {
             var responseText = new StringBuilder();
             var turnDone = new TaskCompletionSource<string>();
@@ -1140,6 +1154,15 @@ namespace ExcelAiAddin.Orchestrator
             byte[] turnData = Encoding.UTF8.GetBytes(turnRequest);
             await _codexWs.SendAsync(new ArraySegment<byte>(turnData), WebSocketMessageType.Text, true, CancellationToken.None);
 
+            // Cancel interrupts the turn, which codex then completes with status interrupted.
+            string codexTurnId = null;
+            using var cancelRegistration = cancelToken.Register(() => _ = SendCodexText(_json.Serialize(new Dictionary<string, object>
+            {
+                ["id"] = Interlocked.Increment(ref _nextJsonRpcId),
+                ["method"] = "turn/interrupt",
+                ["params"] = new Dictionary<string, object> { ["threadId"] = _codexThreadId, ["turnId"] = codexTurnId }
+            })));
+
             // Read turn notifications until done
             while (!turnDone.Task.IsCompleted)
             {
@@ -1150,7 +1173,16 @@ namespace ExcelAiAddin.Orchestrator
                 LogManager.Info("[Codex WS] " + raw);
 
                 if (parsed.ContainsKey("id") && !parsed.ContainsKey("method"))
-                    continue; // response to turn/start (ignore)
+                {
+                    if (parsed["id"]?.ToString() == turnId.ToString())
+                    {
+                        // An error answer to turn/start means no turn runs, so no turn/completed follows.
+                        if (parsed.ContainsKey("error"))
+                            throw new Exception("JSON-RPC error: " + _json.Serialize(parsed["error"]));
+                        codexTurnId = ExtractJsonValue(raw, "result.turn.id");
+                    }
+                    continue; // other responses (ignore)
+                }
 
                 // Server notification or request
                 string method = ExtractValue(parsed, "method");
@@ -1167,6 +1199,7 @@ namespace ExcelAiAddin.Orchestrator
                 }
             }
 
+            cancelToken.ThrowIfCancellationRequested();
             return CleanResponse(responseText.ToString());
         }
 
@@ -1421,7 +1454,7 @@ namespace ExcelAiAddin.Orchestrator
         // Tracks Claude task progress: taskId -> "subject|status"
         private readonly Dictionary<string, string> _claudeTasks = new Dictionary<string, string>();
 
-        private async Task<string> SendPromptClaudeAsync(string fullPrompt, List<ImageAttachmentInfo> images = null)
+        private async Task<string> SendPromptClaudeAsync(string fullPrompt, List<ImageAttachmentInfo> images = null, CancellationToken cancelToken = default)
         {
             var responseText = new StringBuilder();
             var turnDone = new TaskCompletionSource<string>();
@@ -1484,6 +1517,8 @@ namespace ExcelAiAddin.Orchestrator
             using (var proc = new Process { StartInfo = psi })
             {
                 proc.Start();
+                // Cancel stops claude, which ends its output and so the read loop below.
+                using var cancelRegistration = cancelToken.Register(() => { try { proc.Kill(); } catch { } });
                 _claudeStdin = new StreamWriter(proc.StandardInput.BaseStream, new System.Text.UTF8Encoding(false)) { AutoFlush = true };
                 var stdin = _claudeStdin;
 
@@ -1639,6 +1674,7 @@ namespace ExcelAiAddin.Orchestrator
                     if (!turnDone.Task.IsCompleted)
                         turnDone.TrySetResult(responseText.ToString());
 
+                    cancelToken.ThrowIfCancellationRequested();
                     return CleanResponse(responseText.ToString());
                 }
             }
@@ -2025,8 +2061,10 @@ namespace ExcelAiAddin.Orchestrator
                         break;
 
                     case "session.error":
-                        // Check inside properties for error info
-                        string errText = ExtractNested(data, "properties", "error");
+                        // Check inside properties for error info; the error is an object whose
+                        // data carries the message.
+                        string errText = ExtractNested(data, "properties", "error", "data", "message")
+                                         ?? ExtractNested(data, "properties", "error");
                         if (!string.IsNullOrEmpty(errText))
                         {
                             responseText.AppendLine("Error: " + errText);
@@ -2630,7 +2668,8 @@ namespace ExcelAiAddin.Orchestrator
                             extracted = ExtractValue(ed, "message") ?? ExtractValue(ed, "text");
                     }
                     if (string.IsNullOrEmpty(extracted))
-                        extracted = ExtractNested(data, "properties", "error");
+                        extracted = ExtractNested(data, "properties", "error", "data", "message")
+                                    ?? ExtractNested(data, "properties", "error");
                     if (!string.IsNullOrEmpty(extracted))
                     {
                         info = new ProgressInfo { Type = "error", Text = extracted };

@@ -31,11 +31,14 @@ namespace ExcelAiAddin.Tests
         [Fact]
         public void RegisterWithOpenCodeMergesIntoTheUsersConfig()
         {
-            string path = TestEnvironment.WriteHomeFile(".config/opencode/opencode.jsonc", "{\"model\": \"local/m1\"}");
+            string path = TestEnvironment.WriteHomeFile(".config/opencode/opencode.jsonc",
+                "{\"dir\": \"C:\\\\data\\\\\", \"model\": \"local:m1\", \"mcp\": {\"other\": {\"type\": \"remote\"}}}");
             BackendDiscovery.RegisterWithOpenCode(52000);
 
             var cfg = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(path));
-            Assert.Equal("local/m1", cfg["model"]);
+            Assert.Equal("C:\\data\\", cfg["dir"]);
+            Assert.Equal("local:m1", cfg["model"]);
+            Assert.True(((Dictionary<string, object>)cfg["mcp"]).ContainsKey("other"));
             var entry = (Dictionary<string, object>)((Dictionary<string, object>)cfg["mcp"])["excel-ai"];
             Assert.Equal("local", entry["type"]);
             Assert.EndsWith("mcp-proxy.exe", (string)((System.Collections.ArrayList)entry["command"])[0]);

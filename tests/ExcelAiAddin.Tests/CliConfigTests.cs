@@ -20,30 +20,29 @@ namespace ExcelAiAddin.Tests
         public void RegisterMcpMergesIntoOpenCodeConfigWithComments()
         {
             string path = TestEnvironment.WriteHomeFile(".config/opencode/opencode.jsonc",
-                "{\n  // the user's model\n  \"model\": \"local/m1\",\n  /* other servers */\n  \"mcp\": { \"other\": { \"type\": \"remote\" } }\n}");
+                "{\n  \"dir\": \"C:\\\\data\\\\\",\n  // the user's model\n  \"model\": \"local:m1\",\n  /* other servers */\n  \"mcp\": { \"other\": { \"type\": \"remote\" } }\n}");
             CliConfig.Current = Cli("opencode");
 
             CliConfig.RegisterMcpWithCurrentCli(52000, Proxy);
 
             Assert.True(CliConfig.IsMcpRegistered());
             var cfg = Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(path));
-            Assert.Equal("local/m1", cfg["model"]);
+            Assert.Equal("C:\\data\\", cfg["dir"]);
+            Assert.Equal("local:m1", cfg["model"]);
             var mcp = (Dictionary<string, object>)cfg["mcp"];
             Assert.True(mcp.ContainsKey("other"));
             Assert.Equal(new object[] { Proxy }, ((System.Collections.ArrayList)((Dictionary<string, object>)mcp["excel-ai"])["command"]).ToArray());
         }
 
         [Fact]
-        public void RegisterMcpReplacesAnOpenCodeConfigThatDoesNotParse()
+        public void RegisterMcpLeavesAnOpenCodeConfigThatDoesNotParse()
         {
-            string path = TestEnvironment.WriteHomeFile(".config/opencode/opencode.jsonc", "{ broken");
+            string path = TestEnvironment.WriteHomeFile(".config/opencode/opencode.jsonc", "{ \"model\": \"local/m1\", }");
             CliConfig.Current = Cli("opencode");
 
-            CliConfig.RegisterMcpWithCurrentCli(52000, Proxy);
+            Assert.ThrowsAny<Exception>(() => CliConfig.RegisterMcpWithCurrentCli(52000, Proxy));
 
-            var cfg = Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(path));
-            Assert.Equal(new[] { "mcp" }, cfg.Keys);
-            Assert.True(CliConfig.IsMcpRegistered());
+            Assert.Equal("{ \"model\": \"local/m1\", }", File.ReadAllText(path));
         }
 
         [Theory]
