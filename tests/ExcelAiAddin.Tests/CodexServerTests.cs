@@ -19,8 +19,7 @@ namespace ExcelAiAddin.Tests
             // Another test's model catalog would not load as codex's own configuration.
             if (Directory.Exists(Path.Combine(TestEnvironment.Home, ".codex")))
                 Directory.Delete(Path.Combine(TestEnvironment.Home, ".codex"), true);
-            if (!File.Exists(exe))
-                System.Diagnostics.Process.Start("ln", $"-s \"{Directory.GetFiles(npmCodex, "codex", SearchOption.AllDirectories)[0]}\" \"{exe}\"").WaitForExit();
+            System.Diagnostics.Process.Start("ln", $"-s \"{Directory.GetFiles(npmCodex, "codex", SearchOption.AllDirectories)[0]}\" \"{exe}\"").WaitForExit();
             try
             {
                 new CliOrchestrator { Backend = "codex" }.EnsureServerRunning();
@@ -28,6 +27,8 @@ namespace ExcelAiAddin.Tests
             finally
             {
                 CliOrchestrator.ShutdownServer();
+                // Left in place, the link would be the codex that CliConfig finds in other tests.
+                File.Delete(exe);
             }
         }
     }
