@@ -41,7 +41,7 @@ namespace ExcelAiAddin
         private int _lastSelectionCols;
         private string? _lastSelectionSheet;
         // Track panes by window key (unique per window)
-        private readonly System.Collections.Generic.Dictionary<string, Microsoft.Office.Tools.CustomTaskPane> _panesByCaption =
+        private readonly System.Collections.Generic.Dictionary<string, Microsoft.Office.Tools.CustomTaskPane> _panesByKey =
             new System.Collections.Generic.Dictionary<string, Microsoft.Office.Tools.CustomTaskPane>();
 
         // Map window key -> ChatPanel for reliable selection routing
@@ -107,7 +107,7 @@ namespace ExcelAiAddin
         {
             var key = WindowKey(window);
             if (key == null) return null;
-            return _panesByCaption.TryGetValue(key, out var pane) ? pane : null;
+            return _panesByKey.TryGetValue(key, out var pane) ? pane : null;
         }
 
         /// <summary>
@@ -122,7 +122,7 @@ namespace ExcelAiAddin
 
             // Returning the stored pane when the key already exists means repeated calls for one
             // window never add a second pane.
-            if (_panesByCaption.TryGetValue(key, out var existing) && existing != null)
+            if (_panesByKey.TryGetValue(key, out var existing) && existing != null)
             {
                 return existing;
             }
@@ -146,7 +146,7 @@ namespace ExcelAiAddin
 
             // Both maps take the same key, so FindPaneForWindow and selection routing resolve a
             // window to a matching pane and panel.
-            _panesByCaption[key] = pane;
+            _panesByKey[key] = pane;
             _panelsByKey[key] = panel;
 
             Utils.LogManager.Info($"[Setup] Created AI Assistant TaskPane for {key}");

@@ -23,7 +23,6 @@ namespace ExcelAiAddin.Interop
         /// <summary>Update selection state — called when AI writes proactively</summary>
         public void UpdateSelection(Excel.Range target)
         {
-            var name = target.Worksheet?.Name;
             OnSheetSelectionChange(target.Worksheet, target);
         }
     }
