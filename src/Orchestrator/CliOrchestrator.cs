@@ -858,9 +858,9 @@ namespace ExcelAiAddin.Orchestrator
                         var p = routeData["part"] as Dictionary<string, object>;
                         if (p != null && ExtractValue(p, "type") == "text")
                         {
-                            var text2 = ExtractValue(p, "text");
-                            if (!string.IsNullOrEmpty(text2))
-                                _globalProgressCallback?.Invoke(new ProgressInfo { Type = "text", Text = text2 });
+                            var text = ExtractValue(p, "text");
+                            if (!string.IsNullOrEmpty(text))
+                                _globalProgressCallback?.Invoke(new ProgressInfo { Type = "text", Text = text });
                         }
                     }
                     if (_sessionHandlers.Count > 0 && type == "message.part.updated" && routeData.ContainsKey("part"))
@@ -1206,16 +1206,16 @@ namespace ExcelAiAddin.Orchestrator
         private void HandleCodexNotification(string method, Dictionary<string, object> parsed,
             StringBuilder responseText, TaskCompletionSource<string> turnDone)
         {
-            var prams = parsed.ContainsKey("params") ? parsed["params"] as Dictionary<string, object> : null;
+            var @params = parsed.ContainsKey("params") ? parsed["params"] as Dictionary<string, object> : null;
 
             switch (method)
             {
                 case "item/agentMessage/delta":
                 {
                     // Codex sends response text token-by-token; concatenate each delta into the response buffer.
-                    if (prams?.ContainsKey("delta") == true)
+                    if (@params?.ContainsKey("delta") == true)
                     {
-                        var delta = prams["delta"] as string;
+                        var delta = @params["delta"] as string;
                         if (delta != null) responseText.Append(delta);
                     }
                     break;
@@ -1225,7 +1225,7 @@ namespace ExcelAiAddin.Orchestrator
                 {
                     // Reasoning arrives as incremental string deltas on params.text.
                     // Accumulate and re-emit the full reasoning text so far.
-                    var delta = ExtractValue(prams, "text");
+                    var delta = ExtractValue(@params, "text");
                     if (string.IsNullOrEmpty(delta)) break;
                     _codexReasoning.Append(delta);
                     OnProgress?.Invoke(new ProgressInfo
@@ -1243,14 +1243,14 @@ namespace ExcelAiAddin.Orchestrator
                     break;
 
                 case "turn/completed":
-                    LogManager.Info("[Codex] Turn completed: " + ExtractValue(prams, "status"));
+                    LogManager.Info("[Codex] Turn completed: " + ExtractValue(@params, "status"));
                     turnDone.TrySetResult(responseText.ToString());
                     break;
 
 
                 case "item/started":
                 {
-                    var item = prams?["item"] as Dictionary<string, object>;
+                    var item = @params?["item"] as Dictionary<string, object>;
                     if (item == null) break;
                     string desc = BuildCodexToolUseDesc(item);
                     if (string.IsNullOrEmpty(desc)) break;
@@ -1260,7 +1260,7 @@ namespace ExcelAiAddin.Orchestrator
 
                 case "item/completed":
                 {
-                    var itemC = prams?["item"] as Dictionary<string, object>;
+                    var itemC = @params?["item"] as Dictionary<string, object>;
                     if (itemC == null) break;
                     if (ExtractValue(itemC, "type") == "agentMessage")
                     {
@@ -1307,8 +1307,8 @@ namespace ExcelAiAddin.Orchestrator
         private static async Task HandleCodexUserInputRequest(Dictionary<string, object> parsed)
         {
             var replyId = parsed.TryGetValue("id", out var rawId) ? rawId : null;
-            var prams = parsed.TryGetValue("params", out var paramsObj) ? paramsObj as Dictionary<string, object> : null;
-            if (prams == null || !(prams.TryGetValue("questions", out var questionsObj) && questionsObj is System.Collections.IEnumerable))
+            var @params = parsed.TryGetValue("params", out var paramsObj) ? paramsObj as Dictionary<string, object> : null;
+            if (@params == null || !(@params.TryGetValue("questions", out var questionsObj) && questionsObj is System.Collections.IEnumerable))
             {
                 LogManager.Info("[Codex] requestUserInput missing params/questions");
                 await SendCodexText(BuildCodexError(replyId, "Invalid requestUserInput payload"));
@@ -1520,7 +1520,6 @@ namespace ExcelAiAddin.Orchestrator
                 // Cancel stops claude, which ends its output and so the read loop below.
                 using var cancelRegistration = cancelToken.Register(() => { try { proc.Kill(); } catch { } });
                 _claudeStdin = new StreamWriter(proc.StandardInput.BaseStream, new System.Text.UTF8Encoding(false)) { AutoFlush = true };
-                var stdin = _claudeStdin;
 
                 // Drain stderr so the pipe never fills.
                 Task.Run(async () =>
@@ -1542,8 +1541,8 @@ namespace ExcelAiAddin.Orchestrator
                                   + _json.Serialize(claudePrompt) + "}}\n";
                 try
                 {
-                    await stdin.WriteAsync(userMsgLine);
-                    await stdin.FlushAsync();
+                    await _claudeStdin.WriteAsync(userMsgLine);
+                    await _claudeStdin.FlushAsync();
                 }
                 catch (Exception ex)
                 {
@@ -1627,29 +1626,29 @@ namespace ExcelAiAddin.Orchestrator
                                 continue;
                             }
 
-                            if (lineType == "user" && json.TryGetValue("tool_use_result", out var turObj) &&
-                                turObj is Dictionary<string, object> tur)
+                            if (lineType == "user" && json.TryGetValue("tool_use_result", out var toolUseResultObj) &&
+                                toolUseResultObj is Dictionary<string, object> toolUseResult)
                             {
                                 // Task results come as {"task": {...}} with no content/text/result fields — extract before generic handling.
-                                if (tur.ContainsKey("task"))
+                                if (toolUseResult.ContainsKey("task"))
                                 {
-                                    HandleClaudeTodoResult(tur);
+                                    HandleClaudeTodoResult(toolUseResult);
                                     continue;
                                 }
 
-                                string bestText = ExtractValue(tur, "result")
-                                               ?? ExtractValue(tur, "content")
-                                               ?? ExtractValue(tur, "text")
+                                string bestText = ExtractValue(toolUseResult, "result")
+                                               ?? ExtractValue(toolUseResult, "content")
+                                               ?? ExtractValue(toolUseResult, "text")
                                                ?? "";
                                 if (string.IsNullOrEmpty(bestText))
                                 {
-                                    foreach (var kv in tur)
+                                    foreach (var kv in toolUseResult)
                                     {
                                         if (kv.Value is string s && !string.IsNullOrEmpty(s)) { bestText = s; break; }
                                     }
                                 }
                                 if (string.IsNullOrEmpty(bestText))
-                                    bestText = _json.Serialize(tur);
+                                    bestText = _json.Serialize(toolUseResult);
                                 if (bestText.Length > 2000) bestText = bestText.Substring(0, 2000) + "...";
                                 OnProgress?.Invoke(new ProgressInfo { Type = "tool", Text = "Tool result", Details = bestText, IsExpandable = true });
                                 continue;
@@ -1871,12 +1870,12 @@ namespace ExcelAiAddin.Orchestrator
             return s;
         }
 
-        private void HandleClaudeTodoResult(Dictionary<string, object> turObj)
+        private void HandleClaudeTodoResult(Dictionary<string, object> toolUseResult)
         {
             try
             {
                 object taskResult;
-                if (turObj == null || !turObj.TryGetValue("task", out taskResult) || !(taskResult is Dictionary<string, object> task))
+                if (toolUseResult == null || !toolUseResult.TryGetValue("task", out taskResult) || !(taskResult is Dictionary<string, object> task))
                     return;
 
                 string taskId = ExtractValue(task, "id");
@@ -1884,7 +1883,7 @@ namespace ExcelAiAddin.Orchestrator
 
                 string subject = ExtractValue(task, "subject") ?? "";
                 string status = "pending";
-                if (turObj.TryGetValue("status", out var tStatus) && tStatus != null)
+                if (toolUseResult.TryGetValue("status", out var tStatus) && tStatus != null)
                 {
                     status = tStatus.ToString();
                 }
@@ -2037,8 +2036,8 @@ namespace ExcelAiAddin.Orchestrator
                         {
                             if (data.ContainsKey("diff"))
                             {
-                                var diffObj2 = data["diff"];
-                                if (diffObj2 is string ds2) diff = ds2;
+                                var diffObj = data["diff"];
+                                if (diffObj is string ds) diff = ds;
                             }
                         }
                         if (string.IsNullOrEmpty(diff))
@@ -2389,10 +2388,10 @@ namespace ExcelAiAddin.Orchestrator
                     };
                     if (qraw.TryGetValue("multiple", out var mv) && mv is bool mb) q.Multiple = mb;
                     if (qraw.TryGetValue("custom", out var cv) && cv is bool cb) q.Custom = cb;
-                    if (qraw.TryGetValue("options", out var opseq) && opseq is System.Collections.IEnumerable opsArr)
+                    if (qraw.TryGetValue("options", out var optsObj) && optsObj is System.Collections.IEnumerable opts)
                     {
                         q.Options = new List<QuestionOptionInfo>();
-                        foreach (var o in opsArr)
+                        foreach (var o in opts)
                         {
                             if (o is Dictionary<string, object> od)
                             {
@@ -2525,10 +2524,10 @@ namespace ExcelAiAddin.Orchestrator
                 if (msgs == null) return "";
                 for (int i = msgs.Count - 1; i >= 0; i--)
                 {
-                    var info = msgs[i]; if (info == null) continue;
-                    if (!info.TryGetValue("info", out var infoObj) || !(infoObj is Dictionary<string, object> inf)) continue;
-                    if (ExtractValue(inf, "role") != "assistant") continue;
-                    if (!info.TryGetValue("parts", out var partsObj) || !(partsObj is System.Collections.IEnumerable parts)) break;
+                    var message = msgs[i]; if (message == null) continue;
+                    if (!message.TryGetValue("info", out var infoObj) || !(infoObj is Dictionary<string, object> info)) continue;
+                    if (ExtractValue(info, "role") != "assistant") continue;
+                    if (!message.TryGetValue("parts", out var partsObj) || !(partsObj is System.Collections.IEnumerable parts)) break;
                     foreach (var part in parts)
                     {
                         if (!(part is Dictionary<string, object> pd)) continue;
@@ -2552,10 +2551,10 @@ namespace ExcelAiAddin.Orchestrator
                 if (msgs == null) return "";
                 for (int i = msgs.Count - 1; i >= 0; i--)
                 {
-                    var info = msgs[i]; if (info == null) continue;
-                    if (!info.TryGetValue("info", out var infoObj) || !(infoObj is Dictionary<string, object> inf)) continue;
-                    if (ExtractValue(inf, "role") != "assistant") continue;
-                    if (!info.TryGetValue("parts", out var partsObj) || !(partsObj is System.Collections.IEnumerable parts)) break;
+                    var message = msgs[i]; if (message == null) continue;
+                    if (!message.TryGetValue("info", out var infoObj) || !(infoObj is Dictionary<string, object> info)) continue;
+                    if (ExtractValue(info, "role") != "assistant") continue;
+                    if (!message.TryGetValue("parts", out var partsObj) || !(partsObj is System.Collections.IEnumerable parts)) break;
                     foreach (var part in parts)
                     {
                         if (part is Dictionary<string, object> pd && ExtractValue(pd, "type") == "text")
@@ -2646,9 +2645,9 @@ namespace ExcelAiAddin.Orchestrator
                             return true;
                         }
                     }
-                    if (data.ContainsKey("diff") && data["diff"] is string ds2 && !string.IsNullOrEmpty(ds2))
+                    if (data.ContainsKey("diff") && data["diff"] is string ds && !string.IsNullOrEmpty(ds))
                     {
-                        info = new ProgressInfo { Type = "diff", Text = ds2 };
+                        info = new ProgressInfo { Type = "diff", Text = ds };
                         return true;
                     }
                     extracted = ExtractValue(data, "text");
