@@ -340,7 +340,7 @@ namespace ExcelAiAddin.TaskPane
 
                     // Records a failure of the first attempt; the retry runs outside the catch
                     // block that caught it.
-                    int primaryStatus = 0;
+                    bool primaryFailed = false;
                     try
                     {
                         Microsoft.Web.WebView2.Core.CoreWebView2Environment env;
@@ -363,10 +363,10 @@ namespace ExcelAiAddin.TaskPane
                     }
                     catch
                     {
-                        primaryStatus = 1; // trigger fallback
+                        primaryFailed = true; // trigger fallback
                     }
 
-                    if (primaryStatus == 1)
+                    if (primaryFailed)
                     {
                         LogManager.Warn("[ChatPanel] WebView2 primary user data folder failed, using fallback");
                         // A new GUID per attempt gives a folder no other process can be holding.
@@ -1497,8 +1497,7 @@ namespace ExcelAiAddin.TaskPane
 
                 // Completes with the "value" from the page's message, "n" from Cancel, or null
                 // when the page sends no value.
-                string answer = await tcs.Task;
-                return answer; // null or "y"/"n"
+                return await tcs.Task; // null or "y"/"n"
             }
             finally
             {
