@@ -4,8 +4,8 @@
  * port under the roaming application data folder. RegisterWithOpenCode builds an entry that
  * launches the proxy executable. It either merges that entry under mcp into an existing
  * opencode.jsonc, keeping the other servers there, or writes it as a fresh file, and reformats
- * the result through BeautifyJson. Both methods log and swallow every exception, so callers never
- * see a failure.
+ * the result through CliConfig.BeautifyJson. Both methods log and swallow every exception, so
+ * callers never see a failure.
  */
 using System;
 using System.IO;
@@ -99,7 +99,7 @@ namespace ExcelAiAddin.Config
                     var ser = new JavaScriptSerializer();
                     string mcpJson = ser.Serialize(mcpConfig);
                     mcpJson = mcpJson.Replace("\"excel_ai\"", "\"excel-ai\""); // underscore->hyphen for opencode
-                    mcpJson = BeautifyJson(mcpJson);
+                    mcpJson = CliConfig.BeautifyJson(mcpJson);
 
                     // Merge into existing opencode.jsonc if present
                     string existingContent = "";
@@ -131,7 +131,7 @@ namespace ExcelAiAddin.Config
                         existing["mcp"] = mcp;
                         result = ser.Serialize(existing);
                         result = result.Replace("\"excel_ai\"", "\"excel-ai\""); // underscore->hyphen for opencode
-                        result = BeautifyJson(result);
+                        result = CliConfig.BeautifyJson(result);
                     }
                     else
                     {
@@ -146,62 +146,6 @@ namespace ExcelAiAddin.Config
             {
                 Utils.LogManager.Error("Failed to register MCP server with opencode", ex);
             }
-        }
-
-        /// <summary>
-        /// Pretty-print JSON with 2-space indentation.
-        /// </summary>
-        private static string BeautifyJson(string json)
-        {
-            // Indents by tracking quote state. Outside strings, { and [ start a new, deeper line,
-            // } and ] lower the indent before their newline, commas break lines and colons gain a
-            // trailing space. For {"a":1} the output is {, then a line with two spaces and "a": 1,
-            // then a line holding }.
-            int indent = 0;
-            string result = "";
-            bool inString = false;
-            bool escaped = false;
-
-            for (int i = 0; i < json.Length; i++)
-            {
-                char c = json[i];
-                if (c == '"' && !escaped)
-                    inString = !inString;
-                // A backslash inside a string escapes the next character, unless it is itself escaped.
-                escaped = inString && c == '\\' && !escaped;
-
-                if (!inString)
-                {
-                    if (c == '{' || c == '[')
-                    {
-                        // The following content line starts one level deeper, so that indent is
-                        // written before the counter is incremented.
-                        result += c + "\n" + new string(' ', (indent + 1) * 2);
-                        indent++;
-                        continue;
-                    }
-                    if (c == '}' || c == ']')
-                    {
-                        indent--;
-                        result += "\n" + new string(' ', indent * 2) + c;
-                        continue;
-                    }
-                    if (c == ',')
-                    {
-                        result += ",\n" + new string(' ', indent * 2);
-                        continue;
-                    }
-                    if (c == ':')
-                    {
-                        result += ": ";
-                        continue;
-                    }
-                }
-
-                result += c;
-            }
-
-            return result;
         }
     }
 }

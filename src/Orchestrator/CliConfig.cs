@@ -685,11 +685,11 @@ namespace ExcelAiAddin.Config
         }
 
         /// <summary>
-        /// Works like the indenter in BackendDiscovery: quote tracking decides whether braces,
-        /// brackets, commas and colons are reformatted. For {"a":[1,2]} it yields {, then "a": [ on
+        /// The indenter for both opencode registrations, here and in BackendDiscovery: quote
+        /// tracking decides whether braces, brackets, commas and colons are reformatted. For {"a":[1,2]} it yields {, then "a": [ on
         /// an indented line, then 1, and 2 on deeper lines, then ] and } closing outward.
         /// </summary>
-        private static string BeautifyJson(string json)
+        internal static string BeautifyJson(string json)
         {
             int indent = 0;
             string result = "";
